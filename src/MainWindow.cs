@@ -653,10 +653,8 @@ namespace Recadia
             // A site chosen in the saved settings counts as the cloud too.
             try
             {
-                string json = System.IO.File.ReadAllText(
-                    System.IO.Path.Combine(Launcher.Profile(), ".recadia\\autosave.json"));
-                Match remembered = Regex.Match(json, "\"url\"\\s*:\\s*\"([^\"]+)\"");
-                return remembered.Success && Origin(new Uri(remembered.Groups[1].Value)) == origin;
+                string remembered = Launcher.SavedSite();
+                return remembered != null && Origin(new Uri(remembered)) == origin;
             }
             catch
             {

@@ -1,0 +1,184 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Recadia.Tests
+{
+    // The program's start and the tray: Recadia.exe as a user starts it, and the tray's owner
+    // reached through WindowLink as a later launch reaches it.
+    public class LaunchTests
+    {
+        static Process Start(params string[] args)
+        {
+            var start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Recadia.exe"),
+                string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true };
+            var process = Process.Start(start);
+            process.OutputDataReceived += (s, e) => { lock (process) Printed[process] += e.Data + "\n"; };
+            Printed[process] = "";
+            process.BeginOutputReadLine();
+            return process;
+        }
+
+        static readonly System.Collections.Generic.Dictionary<Process, string> Printed =
+            new System.Collections.Generic.Dictionary<Process, string>();
+
+        static bool Shows(Process process, string text, int milliseconds = 15000)
+        {
+            return Ui.Until(() => { lock (process) return Printed[process].Contains(text); }, milliseconds);
+        }
+
+        static void End(Process first)
+        {
+            Start("--quit").WaitForExit(10000);
+            first.WaitForExit(10000);
+            Launcher.StopServer();
+            Assert.True(Ui.Until(() => !Ui.Answers(Launcher.Port)));
+        }
+
+        [Fact]
+        public void AStartBringsUpTheServerAndTheWindowOnTheCabinet()
+        {
+            var first = Start();
+            try
+            {
+                Assert.True(Shows(first, "https://app.example"));
+                Assert.True(Ui.Answers(Launcher.Port));
+            }
+            finally
+            {
+                End(first);
+            }
+        }
+
+        [Fact]
+        public void ABackgroundStartShowsNoWindowUntilALaterPlainStart()
+        {
+            var first = Start("--background");
+            try
+            {
+                Assert.True(Ui.Until(() => Ui.Answers(Launcher.Port), 15000));
+                Assert.False(Shows(first, "webview2", 2000));
+                var second = Start();
+                Assert.True(second.WaitForExit(10000));
+                Assert.True(Shows(first, "https://app.example"));
+            }
+            finally
+            {
+                End(first);
+            }
+        }
+
+        [Fact]
+        public void QuitEndsTheRunningOneAndLeavesTheServer()
+        {
+            var first = Start();
+            Assert.True(Shows(first, "https://app.example"));
+            Assert.True(Start("--quit").WaitForExit(10000));
+            Assert.True(first.WaitForExit(10000));
+            Assert.True(Ui.Answers(Launcher.Port));
+            Launcher.StopServer();
+            Assert.True(Ui.Until(() => !Ui.Answers(Launcher.Port)));
+        }
+
+        // Runs the tray's owner on a UI thread of its own for the body, which acts as other launches.
+        static void Resident(int port, string running, Action body)
+        {
+            var ui = new Thread(() => Recadia.Resident.Run(port, running, true, null));
+            ui.Start();
+            Assert.True(Ui.Until(() => WindowLink.Send(port, "tray")));
+            try
+            {
+                body();
+            }
+            finally
+            {
+                WindowLink.Send(port, "quit");
+                Assert.True(ui.Join(10000));
+            }
+        }
+
+        static MainWindow Window()
+        {
+            MainWindow window = null;
+            Assert.True(Ui.Until(() => (window = Application.OpenForms.OfType<MainWindow>().FirstOrDefault()) != null
+                && (bool)window.Invoke((Func<bool>)(() => Ui.View(window).CoreWebView2 != null))));
+            return window;
+        }
+
+        static string PageLog(MainWindow window, string pageDoes = null)
+        {
+            return (string)window.Invoke((Func<string>)(() =>
+            {
+                if (pageDoes != null)
+                    Ui.View(window).PageDoes(pageDoes);
+                return Ui.View(window).Log;
+            }));
+        }
+
+        [Fact]
+        public void ALinkOpensItsPageOnceThePageIsReady()
+        {
+            Resident(47830, "ready", () =>
+            {
+                Assert.True(WindowLink.Send(47830, "recadia://go?to=inbox"));
+                var window = Window();
+                Assert.DoesNotContain("go:inbox", PageLog(window));
+                Assert.True(Ui.Until(() => PageLog(window, "go-ready").Contains("go:inbox")));
+                Assert.True(WindowLink.Send(47830, "recadia://go?to=nowhere"));
+                Assert.True(WindowLink.Send(47830, "recadia://go?to=tasks"));
+                Assert.True(Ui.Until(() => PageLog(window).Contains("go:tasks")));
+                Assert.DoesNotContain("nowhere", PageLog(window));
+            });
+        }
+
+        [Fact]
+        public void TheTrayMenuOpensPagesAndItsStopEndsTheServer()
+        {
+            var server = Ui.Server(Launcher.Port);
+            Ui.Run(() =>
+            {
+                var resident = (Resident)Activator.CreateInstance(typeof(Resident),
+                    BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { 47840, "ready" }, null);
+                var icon = (NotifyIcon)typeof(Resident).GetField("icon", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .GetValue(resident);
+                ToolStripItemCollection items = icon.ContextMenuStrip.Items;
+                Assert.Equal(new[] { "Open Recadia", "New task", "Inbox", "", "Stop Recadia" },
+                    items.Cast<ToolStripItem>().Select(i => i.Text ?? ""));
+                items[2].PerformClick();
+                var window = Application.OpenForms.OfType<MainWindow>().Single();
+                Assert.True(Ui.Until(() => Ui.View(window).CoreWebView2 != null));
+                Ui.View(window).PageDoes("go-ready");
+                Assert.True(Ui.Until(() => Ui.View(window).Log.Contains("go:inbox")));
+                items[4].PerformClick();
+                Assert.True(Ui.Until(() => window.IsDisposed));
+                resident.Dispose();
+            });
+            Assert.True(server.WaitForExit(10000));
+        }
+
+        [Fact]
+        public void AWindowWhoseEngineFailsSendsTheSetupPageToTheBrowser()
+        {
+            string blocked = Path.Combine(Ui.Profile, ".recadia", "window");
+            Directory.CreateDirectory(Path.GetDirectoryName(blocked));
+            File.WriteAllText(blocked, "not a folder");
+            try
+            {
+                Resident(47850, "setup", () =>
+                {
+                    Assert.True(WindowLink.Send(47850, "show"));
+                    Assert.True(Ui.Until(() => Ui.Browsed().Contains("http://127.0.0.1:47850/setup")));
+                });
+            }
+            finally
+            {
+                File.Delete(blocked);
+            }
+        }
+    }
+}

@@ -1,0 +1,90 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Recadia.Tests
+{
+    // Runs window code on a thread of its own, as the program's UI thread, and reads the stand-ins'
+    // records. Each test that listens takes a port of its own, since a listener stays for the run.
+    static class Ui
+    {
+        public static readonly string Profile = Launcher.Profile();
+        public static readonly string BrowserLog = Path.Combine(Profile, ".recadia", "browser.log");
+
+        public static void Run(Action body)
+        {
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                try { body(); }
+                catch (Exception e) { error = e; }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            if (error != null)
+                throw new Exception("on the UI thread: " + error.Message, error);
+        }
+
+        // Pumps the UI thread's messages until done, false after the time is up.
+        public static bool Until(Func<bool> done, int milliseconds = 8000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!done())
+            {
+                if (watch.ElapsedMilliseconds > milliseconds)
+                    return false;
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            return true;
+        }
+
+        public static MainWindow Open(int port, string setup = null, string go = null)
+        {
+            var window = MainWindow.Create(port, "https://app.example", setup, go);
+            window.Show();
+            Assert.True(Until(() => View(window).CoreWebView2 != null));
+            return window;
+        }
+
+        public static WebView2 View(Form window)
+        {
+            return window.Controls.OfType<WebView2>().Single();
+        }
+
+        public static string Browsed()
+        {
+            return File.Exists(BrowserLog) ? File.ReadAllText(BrowserLog) : "";
+        }
+
+        public static Process Server(int port)
+        {
+            var server = Process.Start(new ProcessStartInfo(
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app", "server.exe"), port.ToString())
+                { UseShellExecute = false });
+            Assert.True(Until(() => Answers(port)));
+            return server;
+        }
+
+        public static bool Answers(int port)
+        {
+            try
+            {
+                using (var client = new System.Net.WebClient())
+                    return client.DownloadString("http://127.0.0.1:" + port + "/running").Length > 0;
+            }
+            catch (System.Net.WebException)
+            {
+                return false;
+            }
+        }
+    }
+}
