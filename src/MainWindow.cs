@@ -186,6 +186,8 @@ namespace Recadia
             Load += OnLoad;
             FormClosing += delegate
             {
+                // A closed window gets no toolbar or frame back.
+                barCheck.Stop();
                 Native.Placement placement = new Native.Placement();
                 placement.Length = Marshal.SizeOf(typeof(Native.Placement));
                 if (Native.GetWindowPlacement(Handle, ref placement))

@@ -25,16 +25,14 @@ public sealed class CoreWebView2Environment
         return "stand-in";
     }
 
-    //makes the user data folder; a folder that can't be made fails the task, as the engine does
+    //makes the user data folder, off the caller's thread as the engine does; a folder that can't be made fails the task
     public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder=null,string userDataFolder=null)
     {
-        try{
-            if(userDataFolder==null) userDataFolder=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,AppDomain.CurrentDomain.FriendlyName+".WebView2");
+        if(userDataFolder==null) userDataFolder=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,AppDomain.CurrentDomain.FriendlyName+".WebView2");
+        return Task.Run(()=>{
             Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment(userDataFolder));
-        }catch(Exception e){
-            return Task.FromException<CoreWebView2Environment>(e);
-        }
+            return new CoreWebView2Environment(userDataFolder);
+        });
     }
 }
 

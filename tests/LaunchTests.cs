@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -88,8 +89,7 @@ namespace Recadia.Tests
         // Runs the tray's owner on a UI thread of its own for the body, which acts as other launches.
         static void Resident(int port, string running, Action body)
         {
-            var ui = new Thread(() => Recadia.Resident.Run(port, running, true, null));
-            ui.Start();
+            Task ui = Ui.Begin(() => Recadia.Resident.Run(port, running, true, null));
             Assert.True(Ui.Until(() => WindowLink.Send(port, "tray")));
             try
             {
@@ -98,15 +98,15 @@ namespace Recadia.Tests
             finally
             {
                 WindowLink.Send(port, "quit");
-                Assert.True(ui.Join(10000));
+                Ui.End(ui);
             }
         }
 
         static MainWindow Window()
         {
             MainWindow window = null;
-            Assert.True(Ui.Until(() => (window = Application.OpenForms.OfType<MainWindow>().FirstOrDefault()) != null
-                && (bool)window.Invoke((Func<bool>)(() => Ui.View(window).CoreWebView2 != null))));
+            Assert.True(Ui.Until(() => (window = Application.OpenForms.OfType<MainWindow>().LastOrDefault(w => w.IsHandleCreated)) != null
+                && PageLog(window).Contains("navigated to")));
             return window;
         }
 
@@ -128,7 +128,8 @@ namespace Recadia.Tests
                 Assert.True(WindowLink.Send(47830, "recadia://go?to=inbox"));
                 var window = Window();
                 Assert.DoesNotContain("go:inbox", PageLog(window));
-                Assert.True(Ui.Until(() => PageLog(window, "go-ready").Contains("go:inbox")));
+                PageLog(window, "go-ready");
+                Assert.True(Ui.Until(() => PageLog(window).Contains("go:inbox")));
                 Assert.True(WindowLink.Send(47830, "recadia://go?to=nowhere"));
                 Assert.True(WindowLink.Send(47830, "recadia://go?to=tasks"));
                 Assert.True(Ui.Until(() => PageLog(window).Contains("go:tasks")));
@@ -139,7 +140,7 @@ namespace Recadia.Tests
         [Fact]
         public void TheTrayMenuOpensPagesAndItsStopEndsTheServer()
         {
-            var server = Ui.Server(Launcher.Port);
+            Ui.Server(Launcher.Port);
             Ui.Run(() =>
             {
                 var resident = (Resident)Activator.CreateInstance(typeof(Resident),
@@ -150,7 +151,7 @@ namespace Recadia.Tests
                 Assert.Equal(new[] { "Open Recadia", "New task", "Inbox", "", "Stop Recadia" },
                     items.Cast<ToolStripItem>().Select(i => i.Text ?? ""));
                 items[2].PerformClick();
-                var window = Application.OpenForms.OfType<MainWindow>().Single();
+                var window = Application.OpenForms.OfType<MainWindow>().Last();
                 Assert.True(Ui.Until(() => Ui.View(window).CoreWebView2 != null));
                 Ui.View(window).PageDoes("go-ready");
                 Assert.True(Ui.Until(() => Ui.View(window).Log.Contains("go:inbox")));
@@ -158,7 +159,7 @@ namespace Recadia.Tests
                 Assert.True(Ui.Until(() => window.IsDisposed));
                 resident.Dispose();
             });
-            Assert.True(server.WaitForExit(10000));
+            Assert.True(Ui.Until(() => !Ui.Answers(Launcher.Port)));
         }
 
         [Fact]
@@ -166,6 +167,8 @@ namespace Recadia.Tests
         {
             string blocked = Path.Combine(Ui.Profile, ".recadia", "window");
             Directory.CreateDirectory(Path.GetDirectoryName(blocked));
+            if (Directory.Exists(blocked))
+                Directory.Delete(blocked, true);
             File.WriteAllText(blocked, "not a folder");
             try
             {

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using Xunit;
@@ -18,22 +20,45 @@ namespace Recadia.Tests
         public static readonly string Profile = Launcher.Profile();
         public static readonly string BrowserLog = Path.Combine(Profile, ".recadia", "browser.log");
 
-        public static void Run(Action body)
+        // Mono's WinForms ends a message loop through the first UI thread's queue, so one thread
+        // serves every test.
+        static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
+
+        static Ui()
         {
-            Exception error = null;
             var thread = new Thread(() =>
             {
-                try { body(); }
-                catch (Exception e) { error = e; }
-            });
+                foreach (Action body in Work.GetConsumingEnumerable())
+                    body();
+            }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            thread.Join();
-            if (error != null)
-                throw new Exception("on the UI thread: " + error.Message, error);
         }
 
-        // Pumps the UI thread's messages until done, false after the time is up.
+        public static Task Begin(Action body)
+        {
+            var done = new TaskCompletionSource<bool>();
+            Work.Add(() =>
+            {
+                try { body(); done.SetResult(true); }
+                catch (Exception e) { done.SetException(e); }
+            });
+            return done.Task;
+        }
+
+        public static void Run(Action body)
+        {
+            End(Begin(body));
+        }
+
+        // Waits for the UI thread's work and throws what it threw.
+        public static void End(Task work)
+        {
+            Assert.True(((IAsyncResult)work).AsyncWaitHandle.WaitOne(60000), "the UI thread is still busy");
+            work.GetAwaiter().GetResult();
+        }
+
+        // Waits until done, false after the time is up; on a UI thread its messages are pumped.
         public static bool Until(Func<bool> done, int milliseconds = 8000)
         {
             var watch = Stopwatch.StartNew();
@@ -41,7 +66,8 @@ namespace Recadia.Tests
             {
                 if (watch.ElapsedMilliseconds > milliseconds)
                     return false;
-                Application.DoEvents();
+                if (SynchronizationContext.Current is WindowsFormsSynchronizationContext)
+                    Application.DoEvents();
                 Thread.Sleep(10);
             }
             return true;

@@ -233,12 +233,16 @@ namespace Recadia.Tests
                 Rectangle area = Screen.PrimaryScreen.WorkingArea;
                 Assert.InRange(window.Left + window.Width / 2 - (area.Left + area.Width / 2), -1, 1);
                 window.Bounds = new Rectangle(30, 40, 700, 650);
-                window.WindowState = FormWindowState.Maximized;
                 window.Close();
-                window = Ui.Open(Port);
+                window = MainWindow.Create(Port, "https://app.example", null, null);
+                Assert.Equal(new Rectangle(30, 40, 700, 650), window.Bounds);
+                Assert.Equal(FormWindowState.Normal, window.WindowState);
+                window.Dispose();
+                // What closing a maximized window keeps (Mono under Xvfb has no window manager to maximize).
+                Placement.Save(new Rectangle(30, 40, 700, 650), true);
+                window = MainWindow.Create(Port, "https://app.example", null, null);
                 Assert.Equal(FormWindowState.Maximized, window.WindowState);
-                Assert.Equal(new Rectangle(30, 40, 700, 650), window.RestoreBounds);
-                window.Close();
+                window.Dispose();
             });
             Registry.CurrentUser.DeleteSubKeyTree("Software\\Recadia\\Window", false);
         }
