@@ -202,7 +202,7 @@ using Microsoft.Web.WebView2.Core;
 //the control: the address on top, the log in the middle, the page's line at the bottom
 public class WebView2 : Control
 {
-    readonly Label address=new Label();
+    readonly Label address=new Label{UseMnemonic=false};
     readonly TextBox log=new TextBox();
     readonly TextBox input=new TextBox();
 

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -14,28 +15,24 @@ namespace Recadia.Tests
     // reached through WindowLink as a later launch reaches it.
     public class LaunchTests
     {
-        static Process Start(params string[] args)
+        // Recadia.exe as a user starts it; what it prints gathers in printed.
+        static Process Start(StringBuilder printed, params string[] args)
         {
-            var start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Recadia.exe"),
-                string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true };
-            var process = Process.Start(start);
-            process.OutputDataReceived += (s, e) => { lock (process) Printed[process] += e.Data + "\n"; };
-            Printed[process] = "";
+            var process = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Recadia.exe"),
+                string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true });
+            process.OutputDataReceived += (s, e) => { lock (printed) printed.AppendLine(e.Data); };
             process.BeginOutputReadLine();
             return process;
         }
 
-        static readonly System.Collections.Generic.Dictionary<Process, string> Printed =
-            new System.Collections.Generic.Dictionary<Process, string>();
-
-        static bool Shows(Process process, string text, int milliseconds = 15000)
+        static bool Shows(StringBuilder printed, string text, int milliseconds = 15000)
         {
-            return Ui.Until(() => { lock (process) return Printed[process].Contains(text); }, milliseconds);
+            return Ui.Until(() => { lock (printed) return printed.ToString().Contains(text); }, milliseconds);
         }
 
         static void End(Process first)
         {
-            Start("--quit").WaitForExit(10000);
+            Start(new StringBuilder(), "--quit").WaitForExit(10000);
             first.WaitForExit(10000);
             Launcher.StopServer();
             Assert.True(Ui.Until(() => !Ui.Answers(Launcher.Port)));
@@ -44,10 +41,11 @@ namespace Recadia.Tests
         [Fact]
         public void AStartBringsUpTheServerAndTheWindowOnTheCabinet()
         {
-            var first = Start();
+            var printed = new StringBuilder();
+            var first = Start(printed);
             try
             {
-                Assert.True(Shows(first, "https://app.example"));
+                Assert.True(Shows(printed, "https://app.example"));
                 Assert.True(Ui.Answers(Launcher.Port));
             }
             finally
@@ -59,14 +57,14 @@ namespace Recadia.Tests
         [Fact]
         public void ABackgroundStartShowsNoWindowUntilALaterPlainStart()
         {
-            var first = Start("--background");
+            var printed = new StringBuilder();
+            var first = Start(printed, "--background");
             try
             {
                 Assert.True(Ui.Until(() => Ui.Answers(Launcher.Port), 15000));
-                Assert.False(Shows(first, "webview2", 2000));
-                var second = Start();
-                Assert.True(second.WaitForExit(10000));
-                Assert.True(Shows(first, "https://app.example"));
+                Assert.False(Shows(printed, "webview2", 2000));
+                Assert.True(Start(new StringBuilder()).WaitForExit(10000));
+                Assert.True(Shows(printed, "https://app.example"));
             }
             finally
             {
@@ -77,16 +75,22 @@ namespace Recadia.Tests
         [Fact]
         public void QuitEndsTheRunningOneAndLeavesTheServer()
         {
-            var first = Start();
-            Assert.True(Shows(first, "https://app.example"));
-            Assert.True(Start("--quit").WaitForExit(10000));
-            Assert.True(first.WaitForExit(10000));
-            Assert.True(Ui.Answers(Launcher.Port));
-            Launcher.StopServer();
-            Assert.True(Ui.Until(() => !Ui.Answers(Launcher.Port)));
+            var printed = new StringBuilder();
+            var first = Start(printed);
+            try
+            {
+                Assert.True(Shows(printed, "https://app.example"));
+                Assert.True(Start(new StringBuilder(), "--quit").WaitForExit(10000));
+                Assert.True(first.WaitForExit(10000));
+                Assert.True(Ui.Answers(Launcher.Port));
+            }
+            finally
+            {
+                End(first);
+            }
         }
 
-        // Runs the tray's owner on a UI thread of its own for the body, which acts as other launches.
+        // Runs the tray's owner on the UI thread while the body acts as later launches.
         static void Resident(int port, string running, Action body)
         {
             Task ui = Ui.Begin(() => Recadia.Resident.Run(port, running, true, null));
