@@ -37,7 +37,7 @@ static class Launcher
     }
 
     //"setup" while the server's setup is pending, "ready" after it, null when nothing answers
-    static string Running(int port)
+    public static string Running(int port)
     {
         try{
             using(var client=new WebClient{Proxy=null}) return client.DownloadString("http://127.0.0.1:"+port+"/running").Trim();

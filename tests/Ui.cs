@@ -102,15 +102,7 @@ namespace Recadia.Tests
 
         public static bool Answers(int port)
         {
-            try
-            {
-                using (var client = new System.Net.WebClient())
-                    return client.DownloadString("http://127.0.0.1:" + port + "/running").Length > 0;
-            }
-            catch (System.Net.WebException)
-            {
-                return false;
-            }
+            return Launcher.Running(port) != null;
         }
     }
 }
