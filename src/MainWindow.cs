@@ -362,7 +362,7 @@ namespace Recadia
                 base.WndProc(ref m);
                 if (m.Result.ToInt32() != HtClient)
                     return;
-                int coords = m.LParam.ToInt32();
+                int coords = unchecked((int)m.LParam.ToInt64());
                 Point inWindow = PointToClient(new Point(
                     (short)(coords & 0xFFFF), (short)((coords >> 16) & 0xFFFF)));
                 if (inWindow.Y >= Padding.Top)
