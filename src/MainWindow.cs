@@ -195,7 +195,7 @@ namespace Recadia
                     Placement.Save(
                         Rectangle.FromLTRB(placement.Normal.Left, placement.Normal.Top,
                             placement.Normal.Right, placement.Normal.Bottom),
-                        placement.ShowCmd == 3);
+                        placement.ShowCmd == SwMaximize);
                 }
                 else
                 {

@@ -16,7 +16,7 @@ static class Toasts
     {
         // A failed registration is ignored, and Show still tries to create the notifier.
         try{
-            using(var key=Registry.CurrentUser.CreateSubKey("Software\\Classes\\AppUserModelId\\SolnoTor.Recadia")){
+            using(var key=Registry.CurrentUser.CreateSubKey("Software\\Classes\\AppUserModelId\\"+AppId)){
                 key.SetValue("DisplayName","Recadia");
                 string icon=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"recadia.png");
                 if(File.Exists(icon)) key.SetValue("IconUri",icon);
