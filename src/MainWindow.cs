@@ -123,11 +123,11 @@ namespace Recadia
             else
             {
                 Rectangle area = Screen.PrimaryScreen.WorkingArea;
-                float dpi = Native.ScaleAt(new Point(
+                float scale = Native.ScaleAt(new Point(
                     area.Left + area.Width / 2, area.Top + area.Height / 2));
                 Size size = new Size(
-                    Math.Min((int)(1280 * dpi), area.Width - 80),
-                    Math.Min((int)(860 * dpi), area.Height - 80));
+                    Math.Min((int)(1280 * scale), area.Width - 80),
+                    Math.Min((int)(860 * scale), area.Height - 80));
                 StartPosition = FormStartPosition.Manual;
                 Bounds = new Rectangle(
                     area.Left + (area.Width - size.Width) / 2,
@@ -206,9 +206,9 @@ namespace Recadia
         }
 
         // 500 x 600 at the screen's own scale.
-        private void SetMinimum(float k)
+        private void SetMinimum(float scale)
         {
-            MinimumSize = new Size((int)(500 * k), (int)(600 * k));
+            MinimumSize = new Size((int)(500 * scale), (int)(600 * scale));
         }
 
         // The size this window had before maximize is kept, and when it is
@@ -342,14 +342,14 @@ namespace Recadia
             {
                 var param = (Native.NcCalcSizeParams)Marshal.PtrToStructure(
                     m.LParam, typeof(Native.NcCalcSizeParams));
-                int topShift = param.R0.Top;
-                int widthShift = param.R0.Left;
+                int proposedTop = param.R0.Top;
+                int proposedLeft = param.R0.Left;
                 base.WndProc(ref m);
                 param = (Native.NcCalcSizeParams)Marshal.PtrToStructure(
                     m.LParam, typeof(Native.NcCalcSizeParams));
-                param.R0.Top = topShift +
+                param.R0.Top = proposedTop +
                     (WindowState == FormWindowState.Maximized
-                        ? param.R0.Left - widthShift
+                        ? param.R0.Left - proposedLeft
                         : 0);
                 Marshal.StructureToPtr(param, m.LParam, false);
                 m.Result = IntPtr.Zero;
