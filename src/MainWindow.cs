@@ -114,8 +114,7 @@ namespace Recadia
             // At first start the window sits in the middle of the working
             // area; afterwards exactly where the user left it.
             Rectangle savedBounds;
-            bool found = Placement.Load(out savedBounds, out restoreMaximized);
-            if (found)
+            if (Placement.Load(out savedBounds, out restoreMaximized))
             {
                 StartPosition = FormStartPosition.Manual;
                 Bounds = savedBounds;
