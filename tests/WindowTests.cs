@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Recadia.Tests
 {
-    // The main window's jobs, each driven as the page would drive it through the WebView2 stand-in.
+    // What the main window does, each part driven as the page would drive it through the WebView2 stand-in.
     public class WindowTests
     {
         const int Port = 47870;
